@@ -3,15 +3,10 @@ using System.Diagnostics;
 using System.Reflection.Emit;
 using BepInEx;
 using BepInEx.Configuration;
-using GUIFramework;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
 using HarmonyLib;
-using static GalraVan.CombatLogPlugin;
+using static GalraVan.Plugin;
 using Debug = UnityEngine.Debug;
 
 namespace GalraVan;
