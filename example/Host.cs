@@ -19,6 +19,7 @@ public static class Host
         bool pt = language.StartsWith("Portuguese");
         words["enemy_brute"] = pt ? "Bruto" : "Brute";
         words["enemy_wolf"] = pt ? "Lobo" : "Wolf";
+        words["enemy_adder"] = pt ? "Víbora" : "Adder";
         words["skill_swords"] = pt ? "Espadas" : "Swords";
         words["skill_bows"] = pt ? "Arcos" : "Bows";
         words["skill_blocking"] = pt ? "Bloqueio" : "Blocking";

@@ -6,8 +6,16 @@ public static class Program
 {
     public static int Main()
     {
-        Host.Boot(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx"));
+        var plugin = Host.Boot(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx"));
         for (int i = 0; i < 3; i++) Engine.Step();
+        Console.WriteLine(Host.Screen());
+
+        Encounter.Play();
+        Console.WriteLine();
+        Console.WriteLine(Host.Screen());
+        Console.WriteLine();
+        plugin.Config.Bind("Widget", "Detailed", false, "").Value = true;
+        Engine.Step();
         Console.WriteLine(Host.Screen());
         return 0;
     }

@@ -175,6 +175,12 @@ public class HitData
 
         public float GetTotal() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
 
+        public void Add(DamageTypes o)
+        {
+            m_damage += o.m_damage; m_blunt += o.m_blunt; m_slash += o.m_slash; m_pierce += o.m_pierce; m_fire += o.m_fire;
+            m_frost += o.m_frost; m_lightning += o.m_lightning; m_poison += o.m_poison; m_spirit += o.m_spirit;
+        }
+
         public void Modify(float f)
         {
             m_damage *= f; m_blunt *= f; m_slash *= f; m_pierce *= f; m_fire *= f;
@@ -524,8 +530,9 @@ public class Player : Humanoid
     public static Player m_localPlayer;
     public string m_playerName = "";
     public float m_bodyArmor;
-    public readonly Skills m_skills = new Skills();
-    float m_lastDeath = float.NegativeInfinity;
+    /// <summary>Skills and the time of the last death; the host carries both to the respawned player.</summary>
+    public Skills m_skills = new Skills();
+    public float m_lastDeath = float.NegativeInfinity;
 
     public string GetPlayerName() => m_playerName;
     public override string GetHoverName() => m_playerName;
@@ -555,8 +562,13 @@ public class Attack
 
     public Attack(Character character, ItemDrop.ItemData weapon) { m_character = character; m_weapon = weapon; }
 
-    /// <summary>A melee swing that hits the target.</summary>
-    public void Hit(Character target) => target.Damage(Swing());
+    /// <summary>A melee swing that hits the target, on one of its weak spots or not (-1).</summary>
+    public void Hit(Character target, short weakSpot = -1)
+    {
+        var hit = Swing();
+        hit.m_weakSpot = weakSpot;
+        target.Damage(hit);
+    }
 
     /// <summary>A ranged swing: the projectile it sets up hits when the host calls its OnHit.</summary>
     public Projectile Shoot(string prefab)
@@ -591,7 +603,7 @@ public class Attack
     }
 }
 
-/// <summary>A projectile: it hits with the swing's HitData when a swing set it up, else with its own damage.</summary>
+/// <summary>A projectile: it hits with its own damage, added to the swing's HitData when a swing set it up.</summary>
 public class Projectile : MonoBehaviour
 {
     public HitData.DamageTypes m_damage;
@@ -606,11 +618,13 @@ public class Projectile : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHit(Character target)
     {
-        target.Damage(m_hitData != null ? m_hitData.Clone() : new HitData { m_damage = m_damage });
+        var hit = m_hitData != null ? m_hitData.Clone() : new HitData();
+        hit.m_damage.Add(m_damage);
+        target.Damage(hit);
     }
 }
 
-/// <summary>An area effect: it hits with the swing's HitData when a swing set it up, else with its own damage.</summary>
+/// <summary>An area effect: it hits with its own damage, added to the swing's HitData when a swing set it up.</summary>
 public class Aoe : MonoBehaviour
 {
     public HitData.DamageTypes m_damage;
@@ -625,6 +639,8 @@ public class Aoe : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHit(Character target)
     {
-        target.Damage(m_hitData != null ? m_hitData.Clone() : new HitData { m_damage = m_damage });
+        var hit = m_hitData != null ? m_hitData.Clone() : new HitData();
+        hit.m_damage.Add(m_damage);
+        target.Damage(hit);
     }
 }

@@ -26,3 +26,30 @@ static class World
         return plugin;
     }
 }
+
+static class Screen
+{
+    /// <summary>The log's entries as the widget's Detailed view shows them, tags stripped.</summary>
+    public static string Log()
+    {
+        var s = "";
+        foreach (var it in GalraVan.Log.Items) s += GalraVan.Log.Plain(it.Detail ?? it.Compact) + "\n";
+        return s;
+    }
+
+    /// <summary>The log's compact lines, tags stripped.</summary>
+    public static string Lines()
+    {
+        var s = "";
+        foreach (var it in GalraVan.Log.Items) s += GalraVan.Log.Plain(it.Compact) + "\n";
+        return s;
+    }
+
+    public static ItemDrop.ItemData Weapon(string name, float slash = 0f, float blunt = 0f, float pierce = 0f, float poison = 0f,
+        Skills.SkillType skill = Skills.SkillType.None)
+    {
+        var w = Host.Item(name, ItemDrop.ItemData.ItemType.OneHandedWeapon, skill);
+        w.m_shared.m_damages = new HitData.DamageTypes { m_slash = slash, m_blunt = blunt, m_pierce = pierce, m_poison = poison };
+        return w;
+    }
+}
