@@ -17,6 +17,13 @@ public static class Program
         plugin.Config.Bind("Widget", "Detailed", false, "").Value = true;
         Engine.Step();
         Console.WriteLine(Host.Screen());
+
+        // The brute is left alone: the server ends the fight after the idle time and the grace.
+        Engine.Run(20f);
+        plugin.Config.Bind("Widget", "Fight tab", false, "").Value = true;
+        Engine.Step();
+        Console.WriteLine();
+        Console.WriteLine(Host.Screen());
         return 0;
     }
 }
