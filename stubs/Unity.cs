@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine), which no registry serves here: a plain host that creates
-// components, runs their Awake, Update, OnGUI and OnDestroy the way the engine does, and an IMGUI that
-// draws nothing and records the text of each control it is asked to draw, for the host to read.
+// components, runs their Awake, Update, OnGUI and OnDestroy the way the engine does, with the keys, clicks
+// and mouse moves the host sends, and an IMGUI that draws nothing: it records the text of each control it
+// is asked to draw, for the host to read, and a click reaches the button that shows the clicked text.
 // Written from what src/ calls; only those members exist.
 using System;
 using System.Collections.Generic;
@@ -131,14 +132,42 @@ namespace UnityEngine
             }
         }
 
+        static Event input;
+        /// <summary>The text of the control a click in this frame's input pass is on, until a control takes it.</summary>
+        internal static string ClickOn;
+        static string clickOn;
+
         /// <summary>Presses a key for the next frame.</summary>
         public static void Press(KeyCode key) { Pressed.Add(key); }
 
+        /// <summary>A click, in the next frame, on the control that shows this text (tags aside).</summary>
+        public static void Click(string text, int button = 0)
+        {
+            Mouse(EventType.MouseUp, new Vector2(-1f, -1f), button);
+            clickOn = text;
+        }
+
+        /// <summary>A mouse event at a screen position, in the next frame.</summary>
+        public static void Mouse(EventType type, Vector2 position, int button = 0)
+        {
+            input = new Event { type = type, rawType = type, button = button, mousePosition = position };
+            clickOn = null;
+        }
+
+        /// <summary>One frame: the clock, every Update, then OnGUI with the frame's input, if any, and the repaint.</summary>
         public static void Step(float seconds = 1f / 60f)
         {
             Time.deltaTime = seconds;
             Time.time += seconds;
             foreach (var b in Live.ToArray()) Call(b, "Update");
+            if (input != null)
+            {
+                Event.current = input;
+                ClickOn = clickOn;
+                input = null;
+                foreach (var b in Live.ToArray()) Call(b, "OnGUI");
+                ClickOn = null;
+            }
             GUI.Drawn.Clear();
             Event.current = new Event { type = EventType.Repaint, rawType = EventType.Repaint };
             foreach (var b in Live.ToArray()) Call(b, "OnGUI");
@@ -267,7 +296,15 @@ namespace UnityEngine
             if (Event.current.rawType == EventType.Repaint) Drawn.Add(text);
         }
 
-        internal static bool Clicked(string text) { Record(text); return false; }
+        /// <summary>A button is clicked once, by the click of the input pass that names its text.</summary>
+        internal static bool Clicked(string text)
+        {
+            Record(text);
+            if (Engine.ClickOn == null || !System.Text.RegularExpressions.Regex.Replace(text, "<[^>]*>", "").Contains(Engine.ClickOn))
+                return false;
+            Engine.ClickOn = null;
+            return true;
+        }
 
         public static void DrawTexture(Rect position, Texture2D image) { }
         public static void Label(Rect position, string text, GUIStyle style) { Record(text); }

@@ -10,14 +10,14 @@ public class FightTests
 {
     const string HalfRpc = "rentedor_CombatLog_Half2";
 
-    static void Deliver(string rpc, Action<ZPackage> write)
+    internal static void Deliver(string rpc, Action<ZPackage> write)
     {
         var p = new ZPackage();
         write(p);
         ZRoutedRpc.instance.InvokeRoutedRPC(Host.Peer, rpc, p);
     }
 
-    static FightSnapshot Snapshot(int id, bool ended, string player, float done, string pet = null) =>
+    internal static FightSnapshot Snapshot(int id, bool ended, string player, float done, string pet = null) =>
         new FightSnapshot
         {
             Id = id, Ended = ended, Duration = 10f,
@@ -87,7 +87,7 @@ public class FightTests
         Assert.Equal(("Erik", 70f, 10, 50f), (session.Rows[0].Name, session.Rows[0].Done, session.Rows[0].Hits, session.Duration));
         Assert.Equal(new[] { ("$enemy_wolf", 20f) }, session.Rows[0].Pets.Select(p => (p.Key, p.Value)));
 
-        var file = Path.Combine(World.Root, "CombatLog", "saved_fights.txt");
+        var file = World.SavedFights;
         File.Delete(file);
         Fights.Load();
         Fights.Save(Fights.History[1].Snap, Fights.History[1].When);

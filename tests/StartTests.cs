@@ -10,11 +10,9 @@ public class StartTests
     [Fact]
     public void StartBindsSettingsLoadsSavedFightsAndRegistersRpcs()
     {
-        var dir = Path.Combine(World.Root, "CombatLog");
-        Directory.CreateDirectory(dir);
         var p = new ZPackage();
         new FightSnapshot { Id = 7, Ended = true, Duration = 5f }.Write(p);
-        File.WriteAllLines(Path.Combine(dir, "saved_fights.txt"),
+        File.WriteAllLines(World.SavedFights,
             new[] { DateTime.Now.Ticks + "|" + Convert.ToBase64String(p.GetArray()), "5|not base64", "no bar" });
 
         var plugin = World.Start();

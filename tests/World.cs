@@ -13,11 +13,17 @@ static class World
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "combatlog-tests-" + Environment.ProcessId);
 
+    public static string SavedFights
+    {
+        get { Directory.CreateDirectory(Path.Combine(Root, "CombatLog")); return Path.Combine(Root, "CombatLog", "saved_fights.txt"); }
+    }
+
     public static Plugin Start(string language = "English")
     {
         // A new boot patches again: the last boot's patches come off first, and its behaviours are gone.
         new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
         Engine.Reset();
+        Cursor.visible = false;
         var plugin = Host.Boot(Root, language);
         // The last test's open halves and ticks are finished before this one starts.
         Engine.Run(3.2f);
