@@ -201,6 +201,14 @@ public class HitData
     public short m_weakSpot = -1;
 
     public HitData Clone() => (HitData)MemberwiseClone();
+
+    /// <summary>What a projectile or an area effect hits with: its own damage, added to a copy of the swing's hit if any.</summary>
+    internal static HitData Landing(HitData swing, DamageTypes own)
+    {
+        var hit = swing != null ? swing.Clone() : new HitData();
+        hit.m_damage.Add(own);
+        return hit;
+    }
     public Character GetAttacker() => Character.Find(m_attacker);
     public float GetTotalDamage() => m_damage.GetTotal();
     public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
@@ -616,12 +624,7 @@ public class Projectile : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnHit(Character target)
-    {
-        var hit = m_hitData != null ? m_hitData.Clone() : new HitData();
-        hit.m_damage.Add(m_damage);
-        target.Damage(hit);
-    }
+    public void OnHit(Character target) => target.Damage(HitData.Landing(m_hitData, m_damage));
 }
 
 /// <summary>An area effect: it hits with its own damage, added to the swing's HitData when a swing set it up.</summary>
@@ -637,10 +640,5 @@ public class Aoe : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnHit(Character target)
-    {
-        var hit = m_hitData != null ? m_hitData.Clone() : new HitData();
-        hit.m_damage.Add(m_damage);
-        target.Damage(hit);
-    }
+    public void OnHit(Character target) => target.Damage(HitData.Landing(m_hitData, m_damage));
 }

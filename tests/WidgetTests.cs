@@ -80,6 +80,15 @@ public class WidgetTests
         Assert.Equal(Log.Plain(Log.Items[0].Detail), GUIUtility.systemCopyBuffer);
     }
 
+    static void Drag(Vector2 from, Vector2 to)
+    {
+        foreach (var (type, at) in new[] { (EventType.MouseDown, from), (EventType.MouseDrag, to), (EventType.MouseUp, to) })
+        {
+            Engine.Mouse(type, at);
+            Engine.Step();
+        }
+    }
+
     [Fact]
     public void DraggingMovesAndResizesTheBox()
     {
@@ -99,19 +108,9 @@ public class WidgetTests
         Engine.Step();
         Assert.Equal((12f, 12f), (Setting<float>("Offset from right").Value, Setting<float>("Offset from bottom").Value));
 
-        Engine.Mouse(EventType.MouseDown, new Vector2(1350f, 810f));
-        Engine.Step();
-        Engine.Mouse(EventType.MouseDrag, new Vector2(1250f, 760f));
-        Engine.Step();
-        Engine.Mouse(EventType.MouseUp, new Vector2(1250f, 760f));
-        Engine.Step();
+        Drag(new Vector2(1350f, 810f), new Vector2(1250f, 760f));
         Assert.Equal((660, 310), (Setting<int>("Width").Value, Setting<int>("Height").Value));
-        Engine.Mouse(EventType.MouseDown, new Vector2(1250f, 760f));
-        Engine.Step();
-        Engine.Mouse(EventType.MouseDrag, new Vector2(-5000f, -5000f));
-        Engine.Step();
-        Engine.Mouse(EventType.MouseUp, new Vector2(-5000f, -5000f));
-        Engine.Step();
+        Drag(new Vector2(1250f, 760f), new Vector2(-5000f, -5000f));
         Assert.Equal((1908, 1068), (Setting<int>("Width").Value, Setting<int>("Height").Value));
     }
 
