@@ -6,7 +6,7 @@ public static class Program
 {
     public static int Main()
     {
-        Host.Boot(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx"));
+        var plugin = Host.Boot(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx"));
         for (int i = 0; i < 3; i++) Engine.Step();
         Show("The widget after the start");
 
@@ -33,6 +33,9 @@ public static class Program
         Engine.Click("History");
         Engine.Step();
         Show("History");
+
+        // The game shuts down: Unity destroys the plug-in, which closes its log file.
+        Engine.Destroy(plugin);
         return 0;
     }
 

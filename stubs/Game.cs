@@ -253,7 +253,7 @@ public class HitData
 
 public class Skills
 {
-    public enum SkillType { None = 0, Swords, Knives, Clubs, Spears, Axes, Bows, Blocking, Unarmed }
+    public enum SkillType { None = 0, Swords, Bows, Blocking }
 
     public class SkillDef { public SkillType m_skill; }
 

@@ -66,7 +66,6 @@ namespace UnityEngine
     {
         /// <summary>What was logged, for the host to read.</summary>
         public static readonly List<string> Logged = new List<string>();
-        public static void Log(object message) { Logged.Add(message.ToString()); Console.WriteLine(message); }
         public static void LogWarning(object message) { Logged.Add("warning: " + message); Console.Error.WriteLine(message); }
     }
 
