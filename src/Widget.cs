@@ -65,6 +65,7 @@ namespace GalraVan
         // Styles, built lazily and rebuilt when the font size changes.
         private GUIStyle text, entry, title, button, area;
         private Texture2D bg, bar, hover;
+        private float bgOpacity;                         // the opacity bg and bar were built with
         /// <summary>
         /// -1 never equals a valid font size (9 to 24), so the first Init always builds the styles.
         /// </summary>
@@ -159,10 +160,11 @@ namespace GalraVan
         // (Re)built when the opacity changes, so the slider shows up straight away.
         private void Backgrounds()
         {
-            // The background's alpha is read back from the texture itself, so a changed opacity
-            // setting is picked up without a separate flag.
-            if (bg == null || !Mathf.Approximately(bg.GetPixel(0, 0).a, opacity.Value))
+            // Compared with the opacity they were built with, not the texture's alpha, which the
+            // texture keeps in 8 bits and so may never equal the setting.
+            if (bg == null || bgOpacity != opacity.Value)
             {
+                bgOpacity = opacity.Value;
                 bg = Solid(new Color(0.03f, 0.03f, 0.03f, opacity.Value));
                 // The bar stays 0.2 more opaque than the body, capped at 1; at opacity 0.6 it gets
                 // 0.8.
