@@ -80,6 +80,21 @@ public class WidgetTests
         Assert.Equal(Log.Plain(Log.Items[0].Detail), GUIUtility.systemCopyBuffer);
     }
 
+    [Fact]
+    public void TheBackgroundIsBuiltAgainOnlyWhenTheOpacityChanges()
+    {
+        var plugin = World.Start();
+        var bg = HarmonyLib.AccessTools.Field(typeof(Widget), "bg");
+        Setting<float>("Background opacity").Value = 0.5f;
+        Frame();
+        var built = bg.GetValue(plugin.widget);
+        Frame();
+        Assert.Same(built, bg.GetValue(plugin.widget));
+        Setting<float>("Background opacity").Value = 0.3f;
+        Frame();
+        Assert.NotSame(built, bg.GetValue(plugin.widget));
+    }
+
     static void Drag(Vector2 from, Vector2 to)
     {
         foreach (var (type, at) in new[] { (EventType.MouseDown, from), (EventType.MouseDrag, to), (EventType.MouseUp, to) })
