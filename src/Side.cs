@@ -1,14 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.Reflection.Emit;
-using BepInEx;
-using BepInEx.Configuration;
-using Jotunn.Utils;
-using UnityEngine;
-using HarmonyLib;
-using static GalraVan.Plugin;
-using Debug = UnityEngine.Debug;
-
 namespace GalraVan;
 
 /// <summary>
