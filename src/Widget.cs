@@ -620,7 +620,7 @@ namespace GalraVan
             else if (GUILayout.Button(Lang.S("f_save"), button, GUILayout.ExpandWidth(false)))
             {
                 Fights.Save(entry.Snap, entry.When);
-                Copyless(Lang.S("f_saved_ok"));
+                ShowToast(Lang.S("f_saved_ok"));
             }
         }
 
@@ -663,7 +663,7 @@ namespace GalraVan
         }
 
         // A small flash in the title bar, for things that happen off to the side.
-        private void Copyless(string message)
+        private void ShowToast(string message)
         {
             toast = message;
             toastUntil = Time.unscaledTime + 2f;
