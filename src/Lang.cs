@@ -128,7 +128,7 @@ namespace GalraVan
             A("kind_round", "round", "redondo");
             A("kind_weapon", "with weapon", "com arma");
 
-            // 3D CUBES
+            // THE HIT LINE
             A("dmg", "{0} damage", "{0} de dano");
             A("dot_extra", "{0} over time", "{0} contínuo");
             A("blocked", "blocked {0} ({1})", "bloqueou {0} ({1})");
@@ -243,13 +243,13 @@ namespace GalraVan
             // A FormatException from a bad placeholder or too few args falls back to the raw
             // string.
             try { return string.Format(S(key), args); }
-            catch { return S(key); } // a mangled translation never blanks a cube
+            catch { return S(key); } // a mangled translation never blanks a line
         }
 
         // ---------------------------------------------------------------
         // Translation is deferred to READ time, so a sentence can be built on a thread with no Localization and
         // still come out right. Every spec carries its own first byte.
-        //   @key  this mod's own cut (the table above), arguments separated by Sep
+        //   @key  this mod's own words (the table above), arguments separated by Sep
         //   #n    a float to show; fixed 2 decimals, pt-BR uses a comma
         //   %D.., %R..  a damage package or a resistance map
         //   anything else goes through the game's Localization at read time
@@ -295,7 +295,7 @@ namespace GalraVan
                     // A '%' not followed by D or R is shown as it stands.
                     return spec;
                 default:
-                    // the game's own cut, looked up AT READ TIME so the spec can be built on a thread
+                    // the game's own words, looked up AT READ TIME so the spec can be built on a thread
                     return Localization.instance != null ? Localization.instance.Localize(spec) : spec;
             }
         }
