@@ -371,7 +371,7 @@ namespace GalraVan
             sb.Append("\n  ").Append(Lang.S("skills_total", Lang.F1(total)));
         }
 
-        internal static string SkillName(global::Skills.SkillType type)
+        internal static string SkillName(Skills.SkillType type)
         {
             var key = "$skill_" + type.ToString().ToLower();
             var name = Localization.instance != null ? Localization.instance.Localize(key) : key;
